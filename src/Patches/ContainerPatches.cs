@@ -40,6 +40,22 @@ namespace VanillaBarrelPlus.Patches
         }
     }
 
+    [HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Destroy))]
+    internal static class WearNTearDestroyPatch
+    {
+        [HarmonyPrefix]
+        private static void Prefix(WearNTear __instance, out BarrelLiquidEffects.State __state)
+        {
+            __state = BarrelLiquidEffects.BeforeDestroy(__instance);
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(WearNTear __instance, BarrelLiquidEffects.State __state)
+        {
+            BarrelLiquidEffects.Restore(__instance, __state);
+        }
+    }
+
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]
     internal static class InventoryGuiShowPatch
     {
