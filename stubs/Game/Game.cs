@@ -133,7 +133,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Ammo, Trophy, Misc }
+        public enum ItemType { Material, Consumable, OneHandedWeapon, Ammo, Trophy, Misc }
 
         public class SharedData
         {

@@ -20,8 +20,6 @@ public struct Vector2
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
 
     public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
     public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
@@ -31,16 +29,12 @@ public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) : this(x, y, 0f) { }
 
     public static Vector3 zero => new Vector3(0f, 0f, 0f);
     public static Vector3 one => new Vector3(1f, 1f, 1f);
     public static Vector3 up => new Vector3(0f, 1f, 0f);
-    public static Vector3 down => new Vector3(0f, -1f, 0f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
-    public static Vector3 back => new Vector3(0f, 0f, -1f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -50,13 +44,11 @@ public struct Vector3
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) =>
         new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -252,8 +244,6 @@ public static class Mathf
 {
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
-    public const float Rad2Deg = 180f / PI;
-    public const float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => Math.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
@@ -268,10 +258,6 @@ public static class Mathf
     public static float Cos(float f) => MathF.Cos(f);
     public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static bool Approximately(float a, float b) =>
-        Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int RoundToInt(float f) => (int)Math.Round(f);
 }
 
 public struct Color
@@ -281,8 +267,6 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f, 1f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
 
     public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
     public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
@@ -296,10 +280,10 @@ public struct Rect
 {
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-    public float x { get; set; }
-    public float y { get; set; }
-    public float width { get; set; }
-    public float height { get; set; }
+    public float x { get; }
+    public float y { get; }
+    public float width { get; }
+    public float height { get; }
     public float xMin => x;
     public float yMin => y;
     public float xMax => x + width;

@@ -13,7 +13,7 @@ using System.Reflection;
 namespace UnityEngine;
 
 public enum FindObjectsInactive { Exclude, Include }
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 
 public class Object
 {
@@ -96,7 +96,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform { get; private set; }
-    public bool activeSelf => _activeSelf;
     public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
     /// <summary>
     /// Prefabs of the stand-in world are assets: not part of the scene, never woken or found.

@@ -11,11 +11,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
-    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UInt32 }
+    public enum VertexAttribute { Position }
+    public enum VertexAttributeFormat { Float32, Float16 }
 
     public struct SubMeshDescriptor
     {
@@ -26,7 +26,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles, Quads, Lines, LineStrip, Points }
+    public enum MeshTopology { Triangles, Lines }
 
     public sealed class GraphicsBuffer : IDisposable
     {
@@ -143,14 +143,12 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => _properties.ContainsKey(name);
         public void SetFloat(string name, float value) => Set(name, value);
-        public float GetFloat(string name) => _properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetColor(string name, Color value) => Set(name, value);
         public Color GetColor(string name) => _properties.TryGetValue(name, out object v) && v is Color c ? c : default;
         public void SetTexture(string name, Texture value) => Set(name, value);
         public Texture GetTexture(string name) => _properties.TryGetValue(name, out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         private void Set(string name, object value)
         {

@@ -39,7 +39,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
+        public enum Mode { None, Automatic }
         public Mode mode { get; set; }
     }
 
@@ -78,7 +78,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { TopLeft, Left, MidlineLeft, Center, Midline }
+    public enum TextAlignmentOptions { TopLeft, MidlineLeft }
     public enum TextWrappingModes { NoWrap, Normal }
 
     public sealed class TMP_FontAsset : Object { }

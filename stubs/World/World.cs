@@ -18,7 +18,6 @@ public static class World
 {
     public const string Barrel = "piece_chest_barrel";
     public const string Chest = "piece_chest_wood";
-    private static readonly Dictionary<string, Texture> Textures = new();
 
     /// <summary>
     /// Destroys everything but what is kept across scenes, then makes the registries, the window,
@@ -64,8 +63,7 @@ public static class World
         drop.m_itemData.m_shared.m_itemType = type;
         var material = new Material("item_" + name, "_Color", "_Glossiness", "_MainTex");
         material.SetColor("_Color", new Color(0.7f, 0.3f, 0.2f));
-        if (!Textures.TryGetValue(name, out Texture texture)) Textures[name] = texture = new Texture { name = name + "_texture" };
-        material.SetTexture("_MainTex", texture);
+        material.SetTexture("_MainTex", new Texture { name = name + "_texture" });
         Part(prefab, "model", new Vector3(0f, 0.04f, 0f), new Vector3(0.12f, 0.08f, 0.1f), material);
         ObjectDB.instance.m_items.Add(prefab);
         if (cookedFood) ObjectDB.instance.m_creatableFood.Add(drop);
