@@ -17,7 +17,7 @@ public class Transform : Component
     public Quaternion localRotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
 
-    public Transform parent { get => _parent; set => SetParent(value, true); }
+    public Transform parent => _parent;
     public int childCount => Children.Count;
     public Transform GetChild(int index) => Children[index];
 
