@@ -49,12 +49,11 @@ public class Object
     public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
     /// <summary>
-    /// Copies a GameObject with its children and components, or the GameObject of a component
-    /// (then the copy's matching component is returned).
+    /// Copies a GameObject with its children and components.
     /// </summary>
     public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
     {
-        GameObject source = original as GameObject ?? ((Component)(object)original).gameObject;
+        var source = (GameObject)(object)original;
         var map = new Dictionary<Object, Object>();
         GameObject copy = GameObject.CloneTree(source, map);
         copy.name = source.name + "(Clone)";
