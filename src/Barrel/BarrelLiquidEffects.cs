@@ -58,7 +58,7 @@ internal static class BarrelLiquidEffects
             if (piece.m_destroyedEffect?.m_effectPrefabs != null) effects.AddRange(piece.m_destroyedEffect.m_effectPrefabs);
             // Counted before the additions, so an unchanged count afterwards means no new splash
             // was found.
-            int base_ = effects.Count;
+            int originalCount = effects.Count;
             foreach (EffectList.EffectData effect in source.m_destroyedEffect.m_effectPrefabs)
             {
                 if (effect.m_prefab == null || !effect.m_enabled || !IsSplash(effect.m_prefab.name)) continue;
@@ -68,7 +68,7 @@ internal static class BarrelLiquidEffects
                     if (existing.m_prefab == effect.m_prefab) { duplicate = true; break; }
                 if (!duplicate) effects.Add(effect);
             }
-            if (effects.Count == base_) return null;
+            if (effects.Count == originalCount) return null;
             State state = new State { Original = piece.m_destroyedEffect };
             // Assigns a new list instead of editing the existing one, so the original object stays
             // unchanged for Restore.
