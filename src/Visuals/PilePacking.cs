@@ -118,13 +118,13 @@ internal static class PilePacking
             for (int point = 0; point < hull.Count; point++)
                 worldHull[point] = new Vector3(hull[point].x + fit.Position.x, 0f, hull[point].y + fit.Position.z);
 
-            // best stays the centred fit until a candidate is accepted. bestProtection starts at
+            // best stays the centred fit until a candidate is accepted. bestNewCoverage starts at
             // -1 so that, under mesh coverage, the first accepted candidate wins even with no new
             // cells.
             PileFit best = fit;
             float bestScore = float.MinValue;
             int bestCoverage = 0;
-            int bestProtection = -1;
+            int bestNewCoverage = -1;
             Vector3[] rimScratch = layout.Tuning.UseMeshCoverage ? new Vector3[hull.Count] : null;
             // Candidates 0 to 144 are a centre point plus six rings of 24 directions; mesh
             // coverage adds 72 rim candidates, one per outermost rim cell.
@@ -163,27 +163,27 @@ internal static class PilePacking
                 // A candidate is rejected if its offset from the centred fit lies within 5% of the
                 // diameter of an earlier copy's offset; e.g. diameter 2 rejects anything closer
                 // than 0.1.
-                bool separated = false;
+                bool tooClose = false;
                 foreach (var other in occupied)
                 {
-                    if ((other - candidateOffset).sqrMagnitude < diameter * diameter * 0.0025f) { separated = true; break; }
+                    if ((other - candidateOffset).sqrMagnitude < diameter * diameter * 0.0025f) { tooClose = true; break; }
                 }
-                if (separated) continue;
+                if (tooClose) continue;
                 // When overlap is limited, a candidate is rejected if its footprint overlaps any
                 // earlier footprint by more than the allowed fraction.
                 if (layout.Tuning.MaximumProjectionOverlap < 1f)
                 {
-                    var candidateOffset2 = new Vector2(candidateFit.Position.x, candidateFit.Position.z);
-                    bool shielded = false;
+                    var candidateProjection = new Vector2(candidateFit.Position.x, candidateFit.Position.z);
+                    bool overlaps = false;
                     foreach (var other in placed)
                     {
-                        if (OverlapFraction(hull, candidateOffset2, other.Hull, other.Offset) > layout.Tuning.MaximumProjectionOverlap)
+                        if (OverlapFraction(hull, candidateProjection, other.Hull, other.Offset) > layout.Tuning.MaximumProjectionOverlap)
                         {
-                            shielded = true;
+                            overlaps = true;
                             break;
                         }
                     }
-                    if (shielded) continue;
+                    if (overlaps) continue;
                 }
 
                 // Each cell inside the footprint, and inside the projected triangles when present,
@@ -214,19 +214,19 @@ internal static class PilePacking
                 // Under mesh coverage the candidate adding the most never-covered cells wins and
                 // score only breaks ties; otherwise the highest score wins.
                 bool better = triangles is not null
-                    ? newCoverage > bestProtection || (newCoverage == bestProtection && score > bestScore)
+                    ? newCoverage > bestNewCoverage || (newCoverage == bestNewCoverage && score > bestScore)
                     : score > bestScore;
                 if (!better) continue;
                 bestScore = score;
                 bestCoverage = coverage;
-                bestProtection = newCoverage;
+                bestNewCoverage = newCoverage;
                 best = candidateFit;
             }
             // A copy whose best candidate covers no needed cell is dropped. A main copy with a
             // non-positive score is also dropped, unless mesh coverage shows it adds new cells.
             if (bestCoverage == 0) continue;
-            if (!underlay && bestScore <= 0f && (triangles is null || bestProtection <= 0)) continue;
-            var mesh = graduallyCovered is not null && !underlay
+            if (!underlay && bestScore <= 0f && (triangles is null || bestNewCoverage <= 0)) continue;
+            var mainTriangles = graduallyCovered is not null && !underlay
                 ? PileGeometry.ProjectTriangles(worldVertices, template.MeshVertices, template.MeshTriangles, fit.ScaleFactor)
                 : null;
             // Commits the chosen footprint: each covered cell gains a layer. Main copies also mark
@@ -238,7 +238,7 @@ internal static class PilePacking
                 if (!Contains(hull, local2)) continue;
                 if (triangles != null && !PileGeometry.Covers(triangles, local2)) continue;
                 occupancy[c]++;
-                if (!underlay && graduallyCovered is not null && !graduallyCovered[c] && (mesh is null || PileGeometry.Covers(mesh, local2)))
+                if (!underlay && graduallyCovered is not null && !graduallyCovered[c] && (mainTriangles is null || PileGeometry.Covers(mainTriangles, local2)))
                     graduallyCovered[c] = true;
             }
             // The offset from the centred fit is kept for the spacing test, and the absolute
@@ -299,16 +299,16 @@ internal static class PilePacking
     private static bool TryFitRimVertex(List<Vector2> hull, Vector3 direction, float radius, PileFit origin, Vector3[] scratch, out PileFit fit)
     {
         fit = default;
-        Vector2 edge = hull[0];
-        float bestProjection = edge.x * direction.x + edge.y * direction.z;
+        Vector2 anchor = hull[0];
+        float bestProjection = anchor.x * direction.x + anchor.y * direction.z;
         foreach (var point in hull)
         {
             float projection = point.x * direction.x + point.y * direction.z;
             if (projection <= bestProjection) continue;
-            edge = point;
+            anchor = point;
             bestProjection = projection;
         }
-        for (int index = 0; index < hull.Count; index++) scratch[index] = new Vector3(hull[index].x - edge.x, 0f, hull[index].y - edge.y);
+        for (int index = 0; index < hull.Count; index++) scratch[index] = new Vector3(hull[index].x - anchor.x, 0f, hull[index].y - anchor.y);
 
         float lower = float.NegativeInfinity;
         float upper = float.PositiveInfinity;
@@ -322,7 +322,7 @@ internal static class PilePacking
             upper = Mathf.Min(upper, -projection + span);
         }
         if (lower > upper) return false;
-        fit = new PileFit { Position = direction * upper - new Vector3(edge.x, 0f, edge.y) + new Vector3(0f, origin.Position.y, 0f), ScaleFactor = origin.ScaleFactor };
+        fit = new PileFit { Position = direction * upper - new Vector3(anchor.x, 0f, anchor.y) + new Vector3(0f, origin.Position.y, 0f), ScaleFactor = origin.ScaleFactor };
         return true;
     }
 
