@@ -363,11 +363,11 @@ internal sealed class PileLayout
         float horizontalAngle = angles.z * Mathf.Deg2Rad;
         Vector3 tilt = new(
             Mathf.Cos(horizontalAngle), 0f, Mathf.Sin(horizontalAngle));
-        Quaternion order = Quaternion.AngleAxis(angles.x, tilt)
+        Quaternion tiltAndYaw = Quaternion.AngleAxis(angles.x, tilt)
             * Quaternion.AngleAxis(angles.y, Vector3.up);
         Quaternion flip = _tuning.AlternatingVertical && (index & 1) != 0
             ? Quaternion.Euler(180f, 0f, 0f) : Quaternion.identity;
-        return order * flip * BaseRotation(bounds);
+        return tiltAndYaw * flip * BaseRotation(bounds);
     }
 
     /// <summary>
@@ -582,10 +582,10 @@ internal sealed class PileLayout
         Quaternion rotation = _tuning.UsePackedRotation
             ? PackedRotation(deterministicIndex, pileSeed, sourceBounds) : Quaternion.Euler(angles.x, angles.y, angles.z);
         // Moves the mesh so its bottom centre sits at the origin before it is rotated and scaled.
-        Vector3 upperCenter = new(
+        Vector3 bottomCenter = new(
             -sourceBounds.center.x, -sourceBounds.min.y, -sourceBounds.center.z);
         Vector3[] transformed = PileGeometry.TransformVertices(
-            meshVertices, meshPartBounds, sourceBounds, upperCenter,
+            meshVertices, meshPartBounds, sourceBounds, bottomCenter,
             Matrix4x4.Rotate(rotation), scale);
         float footprint = diameter * InnerEdgeRadiusFraction;
         Vector3 targetCenter = new(target.x + offset.x, 0f, target.z + offset.z);
@@ -593,8 +593,7 @@ internal sealed class PileLayout
         // transformed mesh height, then raised by the ring's mound height and the tuned offset.
         float packedSurface = diameter * _tuning.SurfaceHeight;
         float meshBottomSurface = diameter * 0.135f;
-        float centerY;
-        centerY = Mathf.Min(packedSurface,
+        float centerY = Mathf.Min(packedSurface,
                 meshBottomSurface + PileGeometry.Measure(transformed).size.y * 0.55f)
             + target.y + offset.y;
         // Ring positions are computed flat, and height is passed in separately as centerY; only
@@ -691,17 +690,17 @@ internal sealed class PileLayout
 
         // The outer ring hugs the rim between 99.2% and 100% of the maximum radius, using the same
         // draw, and then moves inward by up to 0.1%; the inner rings jitter by ±1.8% either way.
-        float outerBandRadius = ring == 0
+        float bandRadius = ring == 0
             ? maximumRadius * Mathf.Lerp(OuterEdgeBandInnerFraction, 1f, radial)
             : maximumRadius * fraction;
-        float outerBandJitter = ring == 0
+        float bandJitter = ring == 0
             ? -UnsignedUnit(Mix((uint)(index * unchecked((int)0x9E3779B9))
                 ^ pileSeed ^ 2135587861u)) * maximumRadius * OuterEdgeBandJitterFraction
             : SignedUnit(Mix((uint)(index * unchecked((int)0x9E3779B9))
                 ^ pileSeed ^ 2135587861u)) * maximumRadius * 0.018f;
         // RadialSpread scales the result, and the clamp keeps every copy inside the usable radius.
         float radius = Mathf.Clamp(
-            (outerBandRadius + outerBandJitter) * _tuning.RadialSpread,
+            (bandRadius + bandJitter) * _tuning.RadialSpread,
             0f, maximumRadius);
         // Each ring is turned by ring × half a slot, so middle copies fall between outer ones; for
         // example, a 4-copy middle ring shifts 45°. The angle jitter spans ±11% of a slot.
