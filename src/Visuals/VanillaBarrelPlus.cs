@@ -367,11 +367,10 @@ namespace VanillaBarrelPlus.Visuals
                     data.Triangles[triangle++] = outer + next;
                 }
                 // Joins the rim ring to the wall ring with two triangles per segment.
-                var bottom = surfaceStart;
-                data.Triangles[triangle++] = bottom + side;
-                data.Triangles[triangle++] = bottom + next;
+                data.Triangles[triangle++] = surfaceStart + side;
+                data.Triangles[triangle++] = surfaceStart + next;
                 data.Triangles[triangle++] = wallStart + side;
-                data.Triangles[triangle++] = bottom + next;
+                data.Triangles[triangle++] = surfaceStart + next;
                 data.Triangles[triangle++] = wallStart + next;
                 data.Triangles[triangle++] = wallStart + side;
             }
